@@ -117,36 +117,20 @@ private BlobContainerClient _oBatchBlobContainerClient;
 
         }
         /// <summary>
-        /// Reads the file in 1024-byte chunks and replaces the line list on every chunk, so only
-        /// the last chunk read is searched. The whole buffer is decoded each time, so a short final
-        /// read still carries bytes left over from the chunk before it.
+        /// Reads the whole file as text (a UTF-8 BOM is skipped) and splits it into lines on CR and LF.
         /// </summary>
         private string GetSetting(string pcIniFile, string sName)
         {
-            string[] _Lines = new string[] { };
-            using (FileStream Fs = File.OpenRead(pcIniFile))
-            {
-                byte[] b = new byte[1024];
-                UTF8Encoding Temp = new System.Text.UTF8Encoding(true);
-
-                while (Fs.Read(b, 0, b.Length) > 0)
-                {
-                    // Splitting on '\r' alone leaves a leading '\n' on every line after the first.
-                    // Those lines then fail the StartsWith test, so only a setting on the first
-                    // line, or one after a bare '\r', is found.
-                    _Lines = Temp.GetString(b).Split('\r');
-                }
-            }
+            string[] _Lines = File.ReadAllText(pcIniFile).Split('\r', '\n');
 
             foreach (string str in _Lines)
             {
-                // A line matches when it begins with the setting name, so a longer name that
-                // shares the prefix also matches. The value is taken from two characters after the
-                // first '=', which assumes one separator character after it. For example,
-                // "StorageConnection= abc" yields "abc". If a line has no '=', IndexOf returns -1
-                // and the value starts at index 1.
-                if (str.StartsWith(sName))
-                    return str.Substring(str.IndexOf("=") + 2);
+                // A line matches when the name before its first '=' is the setting name, blanks
+                // around it ignored. The value is everything after that '=', so
+                // "StorageConnection= abc" yields " abc", which the caller trims.
+                int lnSeparator = str.IndexOf("=");
+                if (lnSeparator >= 0 && str.Substring(0, lnSeparator).Trim() == sName)
+                    return str.Substring(lnSeparator + 1);
             }
 
             // When no line matches, an empty string is returned, and the caller turns that into

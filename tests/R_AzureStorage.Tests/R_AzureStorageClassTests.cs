@@ -162,6 +162,27 @@ namespace R_AzureStorage.Tests
         }
 
         [Fact]
+        public void CredentialFile_SettingIsFoundInEveryLayout()
+        {
+            string[] laCredentials =
+            {
+                "StorageConnection=UseDevelopmentStorage=true\r\n",
+                "Other= x\r\n" + C_CONNECTION,
+                "StorageConnection= UseDevelopmentStorage=true\n",
+                C_CONNECTION + "Comment= " + new string('x', 1100) + "\r\n",
+                "StorageConnectionOld= junk\r\n" + C_CONNECTION,
+                "\uFEFF" + C_CONNECTION
+            };
+
+            foreach (string lcCredential in laCredentials)
+            {
+                R_CloudSaveParameter loParameter = _SaveFile();
+                loParameter.CredentialFile = _WriteFile("Layout.ini", lcCredential);
+                Assert.EndsWith("/upload.txt", _Save(loParameter));
+            }
+        }
+
+        [Fact]
         public void Save_ReportsEachValidationError()
         {
             using R_ICloudStorage loStorage = new R_AzureStorageClass();
