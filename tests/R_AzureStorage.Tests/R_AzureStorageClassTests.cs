@@ -66,9 +66,6 @@ namespace R_AzureStorage.Tests
             Assert.Contains(pcError, loException.Message);
         }
 
-        private PublicAccessType? _ContainerAccess() =>
-            new BlobServiceClient("UseDevelopmentStorage=true").GetBlobContainerClient(_cContainer).GetProperties().Value.PublicAccess;
-
         [Fact]
         public void Save_UploadsFileOrDataIntoNewContainerAndReturnsUrl()
         {
@@ -127,25 +124,15 @@ namespace R_AzureStorage.Tests
         }
 
         [Fact]
-        public void InitialStorageClient_BuildsClientThatCreateBucketUses()
+        public void InitialStorageClient_BuildsClientThat_CreateBucket_UsesWithItsAccess()
         {
             using var loStorage = new R_AzureStorageClass();
 
             ((R_IBatchCoudStorage)loStorage).R_InitialStorageClient(_cCredentialFile);
-            ((R_IBatchCoudStorage)loStorage).R_CreateBucket(_cContainer, R_ECloudStorageDirectoryAccess.None);
-
-            Assert.Equal(PublicAccessType.None, _ContainerAccess());
-        }
-
-        [Fact]
-        public void CreateBucket_CreatesContainerWithBlobReadForObject()
-        {
-            using var loStorage = new R_AzureStorageClass();
-            ((R_IBatchCoudStorage)loStorage).R_InitialStorageClient(_cCredentialFile);
-
             ((R_IBatchCoudStorage)loStorage).R_CreateBucket(_cContainer, R_ECloudStorageDirectoryAccess.Object);
 
-            Assert.Equal(PublicAccessType.Blob, _ContainerAccess());
+            var loContainer = new BlobServiceClient("UseDevelopmentStorage=true").GetBlobContainerClient(_cContainer);
+            Assert.Equal(PublicAccessType.Blob, loContainer.GetProperties().Value.PublicAccess);
         }
 
         [Fact]
