@@ -47,6 +47,14 @@ namespace R_AzureStorage.Tests
             OptionalParameter = { DirectoryAccess = poAccess }
         };
 
+        private R_CloudSaveParameter _SaveData(string pcSaveAs, byte[] paData) => new R_CloudSaveParameter
+        {
+            CredentialFile = _cCredentialFile,
+            CloudStorageDirectory = _cContainer,
+            UploadData = paData,
+            SaveAs = pcSaveAs
+        };
+
         private R_CloudReadParameter _Read(string pcFileName, bool plJustUrl = false) => new R_CloudReadParameter
         {
             CredentialFile = _cCredentialFile,
@@ -70,13 +78,7 @@ namespace R_AzureStorage.Tests
         public void Save_UploadsFileOrDataIntoNewContainerAndReturnsUrl()
         {
             Assert.EndsWith($"/{_cContainer}/upload.txt", _Save(_SaveFile()));
-            Assert.EndsWith($"/{_cContainer}/data.bin", _Save(new R_CloudSaveParameter
-            {
-                CredentialFile = _cCredentialFile,
-                CloudStorageDirectory = _cContainer,
-                UploadData = new byte[] { 1, 2, 3 },
-                SaveAs = "data.bin"
-            }));
+            Assert.EndsWith($"/{_cContainer}/data.bin", _Save(_SaveData("data.bin", new byte[] { 1, 2, 3 })));
 
             using R_ICloudStorage loStorage = new R_AzureStorageClass();
             Assert.Equal(new byte[] { 1, 2, 3 }, loStorage.R_ReadFileCloudStorage(_Read("data.bin")).Single().Data);
@@ -102,7 +104,7 @@ namespace R_AzureStorage.Tests
         public void List_ReturnsEveryBlobNameAndUrl()
         {
             string lcUrl = _Save(_SaveFile());
-            _Save(new R_CloudSaveParameter { CredentialFile = _cCredentialFile, CloudStorageDirectory = _cContainer, UploadData = new byte[] { 1 }, SaveAs = "b.bin" });
+            _Save(_SaveData("b.bin", new byte[] { 1 }));
             using R_ICloudStorage loStorage = new R_AzureStorageClass();
 
             var loList = loStorage.R_ReadFileCloudStorage(_Read(null, true));
