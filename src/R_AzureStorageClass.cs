@@ -446,7 +446,7 @@ private BlobContainerClient _oBatchBlobContainerClient;
                             using (MemoryStream memoryStream = new MemoryStream())
                             {
                                 // Download the blob data to the MemoryStream
-                                Azure.Response response = loBlobClient.DownloadTo(memoryStream);
+                                loBlobClient.DownloadTo(memoryStream);
 
                                 // Convert the MemoryStream to a byte array
                                 if (memoryStream.Length > 0)
@@ -539,8 +539,6 @@ private BlobContainerClient _oBatchBlobContainerClient;
                 string lcBatchContainer = poDeleteParameter.CloudStorageDirectory.Trim();
 
 
-                Azure.Response<Boolean> hasil;
-
                 //Get Blob Storage Container
                 Logger.Log.Debug("Get Blob Storage Container");
 
@@ -561,8 +559,7 @@ private BlobContainerClient _oBatchBlobContainerClient;
                 //Get Object Reference
                 loBlobClient = loBlobContainerClient.GetBlobClient(lcFileName);
 
-                hasil = (loBlobClient.DeleteIfExists());
-                llResult = hasil.Value;
+                llResult = loBlobClient.DeleteIfExists().Value;
 
                 Logger.Log.Info(" R_DeleteFileStorage Success");
 
@@ -692,13 +689,6 @@ private BlobContainerClient _oBatchBlobContainerClient;
                 loBlobContainerClient = _CreateBucket(poSaveParameter.CloudStorageDirectory,
                                                 poSaveParameter.OptionalParameter.DirectoryAccess);
 
-
-                // If CloudStorageDirectory is null, _CreateBucket has already thrown, so Trim is
-                // never reached with a null value.
-                string lcBatchContainer = poSaveParameter.CloudStorageDirectory.Trim();
-
-                Azure.Response<BlobContentInfo> upload;
-
                 //"Save File To Storage" 
                 Logger.Log.Debug("Prepare Blob Storage Upload");
 
@@ -713,7 +703,7 @@ private BlobContainerClient _oBatchBlobContainerClient;
 
                     Logger.Log.Debug("Upload File");
 
-                    upload = loBlobClient.Upload(lcFileName, true);
+                    loBlobClient.Upload(lcFileName, true);
 
                 }
                 else
@@ -725,7 +715,7 @@ private BlobContainerClient _oBatchBlobContainerClient;
                     // Upload the blob
                     using (Stream stream = new MemoryStream(poSaveParameter.UploadData))
                     {
-                        upload = loBlobClient.Upload(stream, true);
+                        loBlobClient.Upload(stream, true);
                     }
 
                 }
