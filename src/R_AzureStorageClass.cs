@@ -3,16 +3,12 @@ using Azure.Storage;
 using Azure.Storage.Blobs;
 using Azure.Storage.Blobs.Models;
 using Azure.Storage.Sas;
-using Microsoft.VisualBasic.CompilerServices;
 using R_Common;
 using R_CloudStorageCommon;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
-using static System.Net.WebRequestMethods;
-using File = System.IO.File;
 
 namespace R_AzureStorage
 {
