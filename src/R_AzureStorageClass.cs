@@ -346,8 +346,8 @@ private BlobContainerClient _oBatchBlobContainerClient;
                     if (poReadParameter.OptionalParameter.JustUrl == false)
                     {
                         loError.Add("Err01", "Please set File Name if you want download data not just Url");
-                        // The jump skips the try's finally-free path straight to error logging and
-                        // the throw, so callers never receive the partly built result.
+                        // The jump leaves the try, running its finally, and goes straight to error
+                        // logging and the throw, so callers never receive the partly built result.
                         goto EndBlock;
                     }
                 }
